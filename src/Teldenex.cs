@@ -206,7 +206,7 @@ namespace FenriRix
                             ClearState();
                             ClearProfileCache();
                             mTeldenexState.RFDevParameters.MAC_Address = 0;
-                            mStream = new FileStream(mHandle, FileAccess.ReadWrite, 9, true);
+                            mStream = new FileStream(mHandle, FileAccess.ReadWrite, 9, mHandle.IsAsync);
                             BeginAsyncRead();
                             System.Threading.Thread.Sleep(200);
 
@@ -287,6 +287,10 @@ namespace FenriRix
             catch (System.OperationCanceledException)
             {
                 Debug.WriteLine("OperationCanceledException");
+            }
+            catch (System.ObjectDisposedException)
+            {
+                Debug.WriteLine("ObjectDisposedException");
             }
             catch (System.IO.IOException e)
             {
