@@ -62,6 +62,8 @@ namespace FenriRix
             AStop = 0x31,
             AStep = 0x32,
             ADwell = 0x33,
+            MinPhaseAngle = 0x34,
+            MaxPhaseAngle = 0x35,
             AIdle = 0x36,
             ADwell2 = 0x37,
             AStep2 = 0x38,
@@ -682,6 +684,36 @@ namespace FenriRix
                     mTeldenexState.Frequency[channel] = ReportToDword(buff);
                     this.mReadDone.Set();
                     Debug.WriteLine("Frequency Query Report: " + report.ToString() + " Value: " + mTeldenexState.Frequency[channel].ToString());
+                    break;
+
+                case InputReport.PSPhaseAngle:
+                    mTeldenexState.PhaseAngle[channel] = ReportToDword(buff);
+                    this.mReadDone.Set();
+                    Debug.WriteLine("Phase Angle Query Report: " + report.ToString() + " Value: " + mTeldenexState.PhaseAngle[channel].ToString());
+                    break;
+
+                case InputReport.MinFreq:
+                    mTeldenexState.RFDevParameters.MinimumFrequency = (int)ReportToDword(buff);
+                    this.mReadDone.Set();
+                    Debug.WriteLine("Min Frequency Query Report: " + report.ToString() + " Value: " + mTeldenexState.RFDevParameters.MinimumFrequency.ToString());
+                    break;
+
+                case InputReport.MaxFreq:
+                    mTeldenexState.RFDevParameters.MaximumFrequency = (int)ReportToDword(buff);
+                    this.mReadDone.Set();
+                    Debug.WriteLine("Max Frequency Query Report: " + report.ToString() + " Value: " + mTeldenexState.RFDevParameters.MaximumFrequency.ToString());
+                    break;
+
+                case InputReport.MinPhaseAngle:
+                    mTeldenexState.RFDevParameters.MinPhaseAngle = ReportToDword(buff);
+                    this.mReadDone.Set();
+                    Debug.WriteLine("Min Phase Angle Query Report: " + report.ToString() + " Value: " + mTeldenexState.RFDevParameters.MinPhaseAngle.ToString());
+                    break;
+
+                case InputReport.MaxPhaseAngle:
+                    mTeldenexState.RFDevParameters.MaxPhaseAngle = ReportToDword(buff);
+                    this.mReadDone.Set();
+                    Debug.WriteLine("Max Phase Angle Query Report: " + report.ToString() + " Value: " + mTeldenexState.RFDevParameters.MaxPhaseAngle.ToString());
                     break;
 
                 case InputReport.HRChannel:
@@ -1566,7 +1598,7 @@ namespace FenriRix
                 profilelength = maxlen;
             mTeldenexState.ProfileLength[channel] = profilelength;
             ClearReport();
-            mBuff[1] = VNX_SETPROFILE | VNX_SET;
+            mBuff[1] = VNX_PROFILECOUNT | VNX_SET;
             mBuff[2] = 2;
             DwordToReport(profilelength);
             Debug.WriteLine("Setting Profile Length: " + profilelength.ToString());
