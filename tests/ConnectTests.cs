@@ -24,6 +24,23 @@ namespace FenriRix.Tests
         }
 
         [Fact]
+        public void ConnectReadsSingleChannelDeviceWithShortProfiles()
+        {
+            Teldenex device = UsbPort.Open(0x1240);
+            TeldenexState state = device.TeldenexState;
+            Assert.Equal("LPS-802", state.RFDevParameters.VnxModel);
+            Assert.Equal(1u, state.TotalChannels);
+            Assert.False(state.HasEthernet);
+            Assert.Null(state.RFDevParameters.VnxSwversion);
+            device.SetProfileLength(60);
+            device.SetProfileElement(49, 345);
+            device = UsbPort.Reopen(device);
+            Assert.Equal(50u, device.TeldenexState.ProfileLength[0]);
+            Assert.Equal(345, device.TeldenexState.Profile[49]);
+            device.Dispose();
+        }
+
+        [Fact]
         public void ConnectWithoutDeviceReportsNoDevice()
         {
             UsbPort.Unplug();
@@ -34,6 +51,40 @@ namespace FenriRix.Tests
                 device.Connect();
             }
             Assert.Equal(new[] { false }, haveDevice);
+        }
+
+        [Fact]
+        public void StatusReportsRaiseEventsUntilDeviceIsPulledOut()
+        {
+            Teldenex device = UsbPort.Open(0x1240);
+            device.SetPhaseAngle(123);
+            device = UsbPort.Reopen(device);
+            List<string> events = new List<string>();
+            device.OnTeldenexChanged += (sender, args) =>
+            {
+                TeldenexState s = args.TeldenexState;
+                lock (events)
+                    events.Add(s.HaveDevice + " " + s.PhaseAngle[0] + " " + s.SweepActive[0] + " " + s.SweepRepeat[0]);
+            };
+            device.SetSweepMode(true);
+            device.StartSweep(true, 0);
+            UsbPort.WaitFor(() => { lock (events) return events.Contains("True 123 True True"); });
+            UsbPort.Unplug();
+            UsbPort.WaitFor(() => { lock (events) return events[events.Count - 1].StartsWith("False"); });
+            Assert.False(device.TeldenexState.HaveDevice);
+            device.Dispose();
+        }
+
+        [Fact]
+        public void NothingReachesTheDeviceAfterDispose()
+        {
+            Teldenex device = UsbPort.Open(0x1240);
+            device.SetFrequency(50000);
+            device.Dispose();
+            device.SetFrequency(60000);
+            device = UsbPort.Connect();
+            Assert.Equal(50000u, device.TeldenexState.Frequency[0]);
+            device.Dispose();
         }
     }
 }
