@@ -186,12 +186,16 @@ static void *play(void *arg)
     return NULL;
 }
 
-/* Leaves one report unread in the device's end, so that closing it fails the host's read. */
+/* Takes in what the host has written so far, then leaves one report unread in the device's
+   end, so that closing it fails the host's read. */
 static void pull_out(void)
 {
     unsigned char report[9] = { 0 };
 
     if (open_connection) {
+        while (recv(open_connection->device, report, 9, MSG_DONTWAIT) == 9)
+            handle(open_connection, report);
+        memset(report, 0, 9);
         open_connection->dead = 1;
         if (write(open_connection->host_copy, report, 9) != 9)
             perror("stub write");
