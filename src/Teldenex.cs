@@ -236,11 +236,12 @@ namespace FenriRix
                             mTeldenexState.HaveDevice = true;
                             break;
                         }
-                        mHandle.Close();
                     }
+                    mHandle.Close();
                 }
                 else
                 {
+                    HIDImports.SetupDiDestroyDeviceInfoList(hdi);
                     throw (new Exception("SetupDiGetDeviceInterfaceDetail failed on index " + index.ToString()));
                 }
             }
@@ -414,7 +415,7 @@ namespace FenriRix
         {
             int check, ri;
             int channel = 0;
-            int bank = 1;
+            int bank = 0;
             bool result = true;
             bool we_had_sweep = false;
             uint old_data;

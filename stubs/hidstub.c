@@ -4,7 +4,7 @@
  * out one end of a socketpair and a thread plays the device on the other end. Built into one
  * shared library that the runtime loads as hid.dll.so, setupapi.dll.so and kernel32.dll.so
  * (symbolic links, so that all three share one state). plug(pid) and unplug() stand for a hand
- * at the USB port. TELDENEX_STUB_TRACE set in the environment prints every report to stderr.
+ * at the USB port; attach(channels) puts expansion units with that many channels on its bus. TELDENEX_STUB_TRACE set in the environment prints every report to stderr.
  */
 #include <fcntl.h>
 #include <poll.h>
@@ -28,10 +28,10 @@ static const uint32_t frequency_range[10][2] = {
     { 40000, 80000 }, { 20000, 40000 }, { 20000, 40000 }, { 10000, 20000 }, { 10000, 20000 } };
 
 struct device {
-    int pid, channels, current, frame;
+    int pid, channels, expansion, current, frame;
     uint64_t mac;
-    uint32_t settings[128], channel[8][128];
-    uint16_t profile[8][1024];
+    uint32_t settings[128], channel[64][128];
+    uint16_t profile[64][1024];
 };
 
 struct connection {
@@ -81,8 +81,9 @@ static void send_status(struct connection *c)
 
     if (device.channels > 1) {
         report[1] = 0x55;
+        report[2] = channel >> 3;
         report[3] = frame;
-        report[4] = ((frame >> 8) & 7) | (channel > 3 ? 8 : 0) | (0x10 << (channel % 4));
+        report[4] = ((frame >> 8) & 7) | (channel % 8 > 3 ? 8 : 0) | (0x10 << (channel % 4));
     } else {
         report[1] = 0x52;
         report[3] = frame;
@@ -100,7 +101,7 @@ static void answer(struct connection *c, const unsigned char *query, int index)
     int code = query[1], channel = device.current;
 
     put_value(report, *cell(code));
-    report[8] = 1 << channel;
+    report[8] = 1 << channel % 8;
     switch (code) {
     case 0x60:
         report[2] = strlen(VERSION);
@@ -116,6 +117,7 @@ static void answer(struct connection *c, const unsigned char *query, int index)
         break;
     case 0x54:
         report[3] = channel + 1;
+        report[4] = device.expansion;
         break;
     case 0x3A:
         put_value(report, device.profile[channel][index]);
@@ -139,7 +141,7 @@ static void handle(struct connection *c, const unsigned char *report)
     switch (code) {
     case 0x54:
         channel = report[3] ? report[3] - 1 : ffs(report[8]) - 1;
-        if (channel >= 0 && channel < device.channels)
+        if (channel >= 0 && channel < device.channels + device.expansion)
             device.current = channel;
         break;
     case 0x3A:
@@ -237,6 +239,13 @@ void plug(int pid)
     else
         factory_settings(pid);
     plugged = 1;
+    pthread_mutex_unlock(&lock);
+}
+
+void attach(int channels)
+{
+    pthread_mutex_lock(&lock);
+    device.expansion = channels;
     pthread_mutex_unlock(&lock);
 }
 

@@ -18,6 +18,9 @@ namespace FenriRix.Tests
         [DllImport("hid.dll", EntryPoint = "unplug")]
         public static extern void Unplug();
 
+        [DllImport("hid.dll", EntryPoint = "attach")]
+        public static extern void Attach(int expansionChannels);
+
         public static Teldenex Open(int productId)
         {
             Plug(productId);

@@ -33,6 +33,22 @@ namespace FenriRix.Tests
             Assert.Equal(40u, device.ValidateAngle(45));
             Assert.Equal(7200u, device.ValidateAngle(9000));
             device.Dispose();
+
+            UsbPort.Plug(0x1244);
+            UsbPort.Attach(8);
+            device = UsbPort.Connect();
+            Assert.Equal(12u, device.TeldenexState.TotalChannels);
+            device.SetChannel(9);
+            device.SetFrequency(70000);
+            device.SetDwellTime(44);
+            device = UsbPort.Reopen(device);
+            state = device.TeldenexState;
+            device.SetChannel(9);
+            device.ChannelChangeReadUserSettings();
+            Assert.Equal(70000u, state.Frequency[9]);
+            Assert.Equal(44u, state.DwellTime[9]);
+            Assert.Equal(0xFFFFFFFFu, state.Frequency[1]);
+            device.Dispose();
         }
 
         [Fact]
