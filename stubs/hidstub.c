@@ -4,7 +4,8 @@
  * out one end of a socketpair and a thread plays the device on the other end. Built into one
  * shared library that the runtime loads as hid.dll.so, setupapi.dll.so and kernel32.dll.so
  * (symbolic links, so that all three share one state). plug(pid) and unplug() stand for a hand
- * at the USB port; attach(channels) puts expansion units with that many channels on its bus. TELDENEX_STUB_TRACE set in the environment prints every report to stderr.
+ * at the USB port; attach(channels) puts expansion units with that many channels on its bus.
+ * TELDENEX_STUB_TRACE set in the environment prints every report to stderr.
  */
 #include <fcntl.h>
 #include <poll.h>
