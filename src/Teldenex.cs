@@ -14,8 +14,8 @@ namespace FenriRix
         public uint FrameNumber;
 
         private const int VID = 0x041F;
-        private readonly ArrayList OurDevices = new ArrayList { 0x1240, 0x1241, 0x1242, 0x1243, 0x1244, 0x1245, 0x1246, 0x1247, 0x1248, 0x1249 };
-        private byte[] mBuff = new byte[9];
+        private readonly ArrayList OurDevices = new ArrayList { PID1, PID2, PID3, PID4, PID5, PID6, PID7, PID8, PID9, PID10 };
+        private byte[] mBuff = new byte[REPORT_LENGTH];
         private const int PID1 = 0x1240;
         private const int PID2 = 0x1241;
         private const int PID3 = 0x1242;
@@ -208,7 +208,7 @@ namespace FenriRix
                             ClearState();
                             ClearProfileCache();
                             mTeldenexState.RFDevParameters.MAC_Address = 0;
-                            mStream = new FileStream(mHandle, FileAccess.ReadWrite, 9, mHandle.IsAsync);
+                            mStream = new FileStream(mHandle, FileAccess.ReadWrite, REPORT_LENGTH, mHandle.IsAsync);
                             BeginAsyncRead();
                             System.Threading.Thread.Sleep(200);
 
@@ -268,8 +268,8 @@ namespace FenriRix
         {
             if (mStream.CanRead)
             {
-                byte[] buff = new byte[9];
-                mStream.BeginRead(buff, 0, 9, new AsyncCallback(OnReadData), buff);
+                byte[] buff = new byte[REPORT_LENGTH];
+                mStream.BeginRead(buff, 0, REPORT_LENGTH, new AsyncCallback(OnReadData), buff);
             }
         }
 
@@ -308,8 +308,8 @@ namespace FenriRix
         {
             int channel;
 
-            if (mTeldenexState.TotalChannels > 0x40)
-                mTeldenexState.TotalChannels = 0x40;
+            if (mTeldenexState.TotalChannels > MAXCHAN)
+                mTeldenexState.TotalChannels = MAXCHAN;
             if (!mTeldenexState.MultiChannel)
             {
                 return 0;
@@ -348,7 +348,7 @@ namespace FenriRix
         }
         private void ClearState()
         {
-            for (uint i = 0; i < 0x40; i++)
+            for (uint i = 0; i < MAXCHAN; i++)
             {
                 mTeldenexState.PhaseAngle[i] = NO_DATA;
                 mTeldenexState.Frequency[i] = NO_DATA;
@@ -383,7 +383,7 @@ namespace FenriRix
         }
         private void ClearProfileCache()
         {
-            for (uint i = 0; i < 0x40; i++)
+            for (uint i = 0; i < MAXCHAN; i++)
             {
                 HaveProfile[i] = false;
                 C_Profile_Length[i] = NO_DATA;
@@ -823,31 +823,31 @@ namespace FenriRix
 
             switch (this.mTeldenexState.DeviceType)
             {
-                case 0x1240:
+                case PID1:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x13880;// 80000;
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-802";
                     break;
 
-                case 0x1241:
+                case PID2:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x13880;// 80000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x1d4c0;// 120000;
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-123";
                     break;
 
-                case 0x1242:
+                case PID3:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-402";
                     break;
 
-                case 0x1243:
+                case PID4:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x2710;// 10000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-202";
                     break;
 
-                case 0x1244:
+                case PID5:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x13880;// 80000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -860,7 +860,7 @@ namespace FenriRix
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-802-4";
                     break;
 
-                case 0x1245:
+                case PID6:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x13880;// 80000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -873,7 +873,7 @@ namespace FenriRix
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-802-8";
                     break;
 
-                case 0x1246:
+                case PID7:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -886,7 +886,7 @@ namespace FenriRix
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-402-4";
                     break;
 
-                case 0x1247:
+                case PID8:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x9c40;// 40000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -899,7 +899,7 @@ namespace FenriRix
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-402-8";
                     break;
 
-                case 0x1248:
+                case PID9:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x2710;// 10000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -912,7 +912,7 @@ namespace FenriRix
                     mTeldenexState.RFDevParameters.VnxModel = "LPS-202-4";
                     break;
 
-                case 0x1249:
+                case PID10:
                     mTeldenexState.RFDevParameters.MinimumFrequency = 0x2710;// 10000;
                     mTeldenexState.RFDevParameters.MaximumFrequency = 0x4e20;// 20000;
                     mTeldenexState.RFDevParameters.UnitScale = 20;
@@ -1684,7 +1684,7 @@ namespace FenriRix
         public void SetChannel(uint channel)
         {
             uint m_bit = 0x0001;
-            if (channel >= 0x40)
+            if (channel >= MAXCHAN)
                 channel = 0;
 
             m_bit <<= (int)(channel % 8);
@@ -1884,7 +1884,7 @@ namespace FenriRix
         }
         private void ClearReport()
         {
-            Array.Clear(mBuff, 0, 9);
+            Array.Clear(mBuff, 0, REPORT_LENGTH);
         }
         private void DwordToReport(uint data)
         {
@@ -1924,7 +1924,7 @@ namespace FenriRix
         {
             if (!mFoundDevice)
                 return;
-            mStream.Write(mBuff, 0, 9);
+            mStream.Write(mBuff, 0, REPORT_LENGTH);
             Thread.Sleep(1);
         }
 
