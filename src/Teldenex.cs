@@ -186,11 +186,11 @@ namespace FenriRix
                         {
                             Debug.WriteLine("Found " + attrib.ProductID.ToString("x"));
                             found = true;
-                            for (int _i = 0; _i < MAXCHAN; _i++)
+                            for (int i = 0; i < MAXCHAN; i++)
                             {
-                                mTeldenexState.PhaseAngle[_i] = 0;
-                                mTeldenexState.Frequency[_i] = 0;
-                                mTeldenexState.SweepActive[_i] = false;
+                                mTeldenexState.PhaseAngle[i] = 0;
+                                mTeldenexState.Frequency[i] = 0;
+                                mTeldenexState.SweepActive[i] = false;
                             }
 
                             mTeldenexState.DeviceType = attrib.ProductID;
@@ -466,9 +466,9 @@ namespace FenriRix
                         mTeldenexState.SweepBidirectional[0] = true;
                     else
                         mTeldenexState.SweepBidirectional[0] = false;
-                    mTeldenexState.ProfileIndex[0] = (uint)buff[5];
+                    mTeldenexState.ProfileIndex[0] = buff[5];
                     if (mTeldenexState.ProfileIndex[0] > 49)
-                        mTeldenexState.ProfileIndex[0] = (uint)49;
+                        mTeldenexState.ProfileIndex[0] = 49;
                     break;
                 case InputReport.HR8Status:
                     result = false;		// don't update GUI on these
@@ -561,7 +561,7 @@ namespace FenriRix
                     check |= buff[5];
                     mTeldenexState.ProfileIndex[channel] = (uint)check;
                     if (mTeldenexState.ProfileIndex[channel] >= mTeldenexState.ProfileMaxLength)
-                        mTeldenexState.ProfileIndex[channel] = (uint)mTeldenexState.ProfileMaxLength - 1;
+                        mTeldenexState.ProfileIndex[channel] = mTeldenexState.ProfileMaxLength - 1;
                     if (old_data != mTeldenexState.ProfileIndex[channel])
                         result = true;
 
@@ -580,7 +580,7 @@ namespace FenriRix
 
                 case InputReport.SWVer:
                     string s;
-                    s = System.Text.Encoding.UTF8.GetString(buff, 3, (int)buff[2]);
+                    s = System.Text.Encoding.UTF8.GetString(buff, 3, buff[2]);
                     mTeldenexState.RFDevParameters.VnxSwversion = s;
                     this.mReadDone.Set();
                     Debug.WriteLine("SW Version: " + mTeldenexState.RFDevParameters.VnxSwversion);
@@ -735,7 +735,7 @@ namespace FenriRix
                         mTeldenexState.GlobalChannel = 0x3F;
                     }
                     mTeldenexState.TotalChannels = (uint)(buff[4] + mTeldenexState.RFDevParameters.MaxChannel);
-                    mTeldenexState.ActiveBank = (uint)buff[7];
+                    mTeldenexState.ActiveBank = buff[7];
                     this.mReadDone.Set();
                     Debug.WriteLine("HR Channel Report: " + report.ToString() + " Global Channel: " + mTeldenexState.GlobalChannel.ToString() + " Expansion Channels: " + buff[4].ToString());
                     break;
@@ -743,7 +743,7 @@ namespace FenriRix
                 case InputReport.Params:
                     if (buff[3] == 1)
                     {
-                        mTeldenexState.BankID = (uint)buff[4];
+                        mTeldenexState.BankID = buff[4];
                         Debug.WriteLine("Get Parameter Query: " + buff[3].ToString() + " Bank ID Value: " + mTeldenexState.BankID.ToString());
                     }
                     this.mReadDone.Set();
@@ -768,7 +768,7 @@ namespace FenriRix
                     break;
 
                 case InputReport.IPMacAddress:
-                    mTeldenexState.RFDevParameters.MAC_Address = (ulong)buff[3];
+                    mTeldenexState.RFDevParameters.MAC_Address = buff[3];
                     mTeldenexState.RFDevParameters.MAC_Address <<= 8;
                     mTeldenexState.RFDevParameters.MAC_Address |= buff[4];
                     mTeldenexState.RFDevParameters.MAC_Address <<= 8;
@@ -973,7 +973,7 @@ namespace FenriRix
             GetProfileLength();
             if (mTeldenexState.ProfileLength[channel] > max_len)
             {
-                mTeldenexState.ProfileLength[channel] = (uint)max_len;
+                mTeldenexState.ProfileLength[channel] = max_len;
             }
             GetProfileDwellTime();
             GetProfileIdleTime();
@@ -1046,7 +1046,7 @@ namespace FenriRix
                 GetProfileLength();
             if (mTeldenexState.ProfileLength[channel] > max_len)
             {
-                mTeldenexState.ProfileLength[channel] = (uint)max_len;
+                mTeldenexState.ProfileLength[channel] = max_len;
             }
             max_hw_len = mTeldenexState.ProfileLength[channel];
             if (mTeldenexState.ProfileDwell[channel] == NO_DATA)
@@ -1112,7 +1112,7 @@ namespace FenriRix
 
             if (mTeldenexState.ProfileLength[channel] > max_len)
             {
-                mTeldenexState.ProfileLength[channel] = (uint)max_len;
+                mTeldenexState.ProfileLength[channel] = max_len;
             }
             max_hw_len = mTeldenexState.ProfileLength[channel];
 
@@ -1150,10 +1150,9 @@ namespace FenriRix
         {
             uint max_len = mTeldenexState.ProfileMaxLength;
 
-            uint i, max_hw_len, channel;
+            uint i, channel;
 
             channel = mTeldenexState.Channel;
-            max_hw_len = mTeldenexState.ProfileLength[channel];
 
             if (max_len > 1000)
             {
@@ -1162,7 +1161,7 @@ namespace FenriRix
                 mTeldenexState.ProfileMaxLength = 1000;
             }
             if (mTeldenexState.ProfileLength[channel] > max_len)
-                mTeldenexState.ProfileLength[channel] = (uint)max_len;
+                mTeldenexState.ProfileLength[channel] = max_len;
 
             for (i = 0; i < mTeldenexState.ProfileLength[channel]; i++)
             {
@@ -1377,15 +1376,12 @@ namespace FenriRix
 
         public void GetProfileElement(uint index)
         {
-            uint m_bit = 0x0001, channel_byte_high;
-            int channel_byte_low;
+            uint m_bit = 0x0001;
             uint maxindex = mTeldenexState.ProfileMaxLength - 1;
 
             if (index > maxindex)
                 index = maxindex;
 
-            channel_byte_low = (int)mTeldenexState.Channel;
-            channel_byte_high = (uint)((channel_byte_low / 8) + 1);
             m_bit <<= (int)(mTeldenexState.Channel % 8);
 
             ClearReport();
@@ -1608,15 +1604,12 @@ namespace FenriRix
 
         public void SetProfileElement(uint index, ushort phaseangle)
         {
-            uint m_bit = 0x0001, channel_byte_high;
-            int channel_byte_low;
+            uint m_bit = 0x0001;
             uint maxindex = mTeldenexState.ProfileMaxLength;
 
             if (index > maxindex - 1)
                 index = maxindex - 1;
 
-            channel_byte_low = (int)mTeldenexState.Channel;
-            channel_byte_high = (uint)((channel_byte_low / 8) + 1);
             m_bit <<= (int)(mTeldenexState.Channel % 8);
 
             ClearReport();
