@@ -20,10 +20,7 @@ namespace FenriRix
         /// </summary>
         public uint ProfileMaxLength;	    //The maximum length of an entire profile for this device
         public uint ProfileMaxLengthSaved;	//The saved maximum profile length (for checking after changes)
-        /// <summary>
-        /// Declared as uint rather than bool, so any nonzero value should be treated as true.
-        /// </summary>
-        public uint GlobalChannel;		//When true commands will occur on all device channels
+        public uint GlobalChannel;		//The selected channel's number across the expansion bus
         public uint TotalChannels;	    //Total number of device channels
         public uint ActiveBank;			//The active memory bank
 
@@ -47,12 +44,8 @@ namespace FenriRix
         public uint IP_Gateway;   //The default gateway if using Ethernet
         public uint IP_Port;      //The IP port number if using Ethernet
 
-        //The arrays of the below variables are initiated to 64, which is the maximum number of profiles 
+        //The arrays of the below variables are initiated to 64, which is the maximum number of channels
         public uint[] PhaseAngle = new uint[64];	//Profile phase
-        /// <summary>
-        /// Every per-profile array has 64 slots, so a profile index must be 0-63, and all arrays
-        /// are indexed by the same profile number.
-        /// </summary>
         public uint[] DwellTime = new uint[64];	//Profile dwell time
         public uint[] Frequency = new uint[64];	//Profile frequency
         public uint[] DwellTime2 = new uint[64];  //Profile second dwell time
@@ -67,10 +60,6 @@ namespace FenriRix
         public bool[] SweepRepeat = new bool[64];				//Sweep continually or once
         public bool[] SweepBidirectional = new bool[64];		//Bidirectional or unidirectional sweep
         public bool[] ProfileActive = new bool[64];			//Profile in sweep or not
-        /// <summary>
-        /// The Out arrays sit beside the matching input flags above, so input and output sweep
-        /// state can differ for the same profile.
-        /// </summary>
         public bool[] SweepDirectionOut = new bool[64];		//Used internally for sweeps
         public bool[] SweepRepeatOut = new bool[64];			//Used internally for sweeps
         public bool[] SweepBidirectionalOut = new bool[64];	//Used internally for sweeps
