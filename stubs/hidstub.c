@@ -16,6 +16,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/socket.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 #define VENDOR 0x041F
@@ -335,8 +336,12 @@ intptr_t CreateFile(const char *path, int access, int share, void *security, int
 
 int HidD_GetAttributes(intptr_t handle, struct attributes *attributes)
 {
+    struct stat given, host;
+
     pthread_mutex_lock(&lock);
-    int ours = open_connection && open_connection->host == handle;
+    /* The same socket, not just the same number, which a closed connection hands on. */
+    int ours = open_connection && !fstat(handle, &given) && !fstat(open_connection->host_copy, &host)
+               && given.st_dev == host.st_dev && given.st_ino == host.st_ino;
     attributes->vendor = ours ? VENDOR : FOREIGN_VENDOR;
     attributes->product = ours ? device.pid : 1;
     pthread_mutex_unlock(&lock);
