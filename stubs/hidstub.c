@@ -37,7 +37,7 @@ struct device {
 };
 
 struct connection {
-    int host, device, host_copy, dead;
+    int device, host_copy, dead;
 };
 
 static struct device device, saved;
@@ -324,7 +324,6 @@ intptr_t CreateFile(const char *path, int access, int share, void *security, int
     }
     pull_out();
     c = calloc(1, sizeof *c);
-    c->host = ends[0];
     c->device = ends[1];
     c->host_copy = dup(ends[0]);
     open_connection = c;
